@@ -12,13 +12,12 @@ namespace vmcMoteAddin
     /// </summary>
     class Logger
     {
-        /// <summary>
-        /// Never assigned in the code shown.
-        /// </summary>
         static LogginClientConnection connection;
 
         public Logger(int port)
         {
+            connection = new LogginClientConnection();
+            connection.Connect(port);
         }
 
         public void logLine(int level, int group, string s)
@@ -31,6 +30,7 @@ namespace vmcMoteAddin
 
         public void logLine(string s)
         {
+            connection.sendData(s + "\n");
         }
     }
 
@@ -88,6 +88,7 @@ namespace vmcMoteAddin
                         // Unlike NetClient, reception runs on its own thread, so Connect returns
                         // right away.
                         Thread new_thread = new Thread(startListenerThread);
+                        new_thread.IsBackground = true;
                         new_thread.Start();
                     }
                 }
