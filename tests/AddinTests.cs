@@ -101,6 +101,11 @@ namespace Tests
             Assert.Equal(Globals.ACKNOWLEDGED, client.sendData(data, data.Length, 5));
             acker.Wait();
 
+            // A return code of 1000000 or more tells that processing failed.
+            acker = Task.Factory.StartNew(() => { receive(addin, data.Length); addin.Send(packet(999, 1000000, BitConverter.GetBytes(5u))); }, TaskCreationOptions.LongRunning);
+            Assert.Equal(Globals.ACKNOWLEDGED_BUT_NO_PROCESSING_SUCCESS, client.sendData(data, data.Length, 5));
+            acker.Wait();
+
             // An ack for another id does not count.
             acker = Task.Factory.StartNew(() => { receive(addin, data.Length); addin.Send(packet(999, 1, BitConverter.GetBytes(6u))); }, TaskCreationOptions.LongRunning);
             Assert.Equal(Globals.NOT_ACKNOWLEDGED, client.sendData(data, data.Length, 5, 300));

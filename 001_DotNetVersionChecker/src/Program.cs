@@ -151,7 +151,9 @@ namespace DotNetVersionChecker
                     // throws.
                     subNode = hklm.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\" + valueNameArray[i]);
                     versions.Add((string)subNode.GetValue("Version"));
+                    subNode.Close();
                 }
+                ndpNode.Close();
             }
 
             Console.WriteLine();

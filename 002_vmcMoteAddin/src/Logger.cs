@@ -97,6 +97,7 @@ namespace vmcMoteAddin
             {
                 e.ToString();
                 is_connected = false;
+                connection_socket?.Close();
                 return false;
             }
             return true;
@@ -123,10 +124,11 @@ namespace vmcMoteAddin
                             }
                             catch 
                             {
+                                recv_len = 0;
                             }
                         }                       
-                        // Incoming text is decoded but not used. If Receive throws, recv_len keeps
-                        // its value from the previous read.
+                        // Incoming text is decoded but not used. A receive error is treated the same
+                        // as a closed connection.
                         string result_string = System.Text.Encoding.UTF8.GetString(bytes, 0, recv_len);
                         if (recv_len == 0)
                         {

@@ -89,6 +89,7 @@ namespace vmcMoteAddin.Code
                 {
                     e.ToString();
                     is_connected = false;
+                    conn_socket?.Close();
 					vmcAddin.log("NetClient: Connect() -> Exception while connect");
                     // Failures to parse the address or to connect end here. A socket that connects
                     // but reports not Connected still returns true.
@@ -226,15 +227,13 @@ namespace vmcMoteAddin.Code
                                                 Array.Copy(ret_txt, 0, ack, 2, 4);
                                                 uint message_id = 0;
                                                 // The incoming message id is read from bytes 2-5.
-                                                // With fewer than 6 bytes, bytes 6-9 keep whatever
-                                                // id the previous ack carried, while the log shows
-                                                // 0.
+                                                // With fewer than 6 bytes, the ack carries id 0.
                                                 if (recv_len >= 6)
                                                 {
                                                     message_id = (uint)BitConverter.ToUInt32(bytes, 2);
-                                                    byte[] message_id_bytes = BitConverter.GetBytes(message_id);
-                                                    Array.Copy(message_id_bytes, 0, ack, 6, message_id_bytes.Length);
                                                 }
+                                                byte[] message_id_bytes = BitConverter.GetBytes(message_id);
+                                                Array.Copy(message_id_bytes, 0, ack, 6, message_id_bytes.Length);
                                                 vmcAddin.log("    Sending Ack: For Msg with id " + message_id + " disp_ret:" + dispatch_return_value);
                                                 s.Send(ack, 10, SocketFlags.None);
                                             }
@@ -309,6 +308,7 @@ namespace vmcMoteAddin.Code
                         {
                             ack_expected_id = message_id;
                             ack_received = false;
+                            ack_return_code = 0;
                         }
                         lock (connection_lock)
                         {
@@ -316,7 +316,11 @@ namespace vmcMoteAddin.Code
                             {
                                 send_bytes = conn_socket.Send(data, message_size, SocketFlags.None);
                             }
-                            catch { }
+                            catch (Exception e)
+                            {
+                                vmcAddin.log("sendData() -> " + e.ToString());
+                                return -2;
+                            }
                         }
                         bool got_ack = false;
 						send_ret = Globals.NOT_ACKNOWLEDGED;
@@ -335,16 +339,17 @@ namespace vmcMoteAddin.Code
                                     copy_ack_received = ack_received;
                                 }
 								// Return codes of 1000000 or more are reported as
-								// acknowledged-but-failed only while no matching ack has been
-								// seen. ack_return_code is never reset, so a code left over from
-								// an earlier ack can trigger this too.
+								// acknowledged-but-failed.
 								if (copy_ack_return_code >= 1000000u)
 								{
 									send_ret = Globals.ACKNOWLEDGED_BUT_NO_PROCESSING_SUCCESS;
 								}
                                 if (copy_ack_received)
                                 {
-									send_ret = Globals.ACKNOWLEDGED;
+									if (send_ret != Globals.ACKNOWLEDGED_BUT_NO_PROCESSING_SUCCESS)
+									{
+										send_ret = Globals.ACKNOWLEDGED;
+									}
                                     got_ack = true; //leave loop here
                                     break;
                                 }
@@ -364,8 +369,7 @@ namespace vmcMoteAddin.Code
                     vmcAddin.log("sendData() -> " + e.ToString());
 					return -1; 
                 }
-				// A failed send (the exception is swallowed, leaving send_bytes at 0) yields -2
-				// even after the full wait.
+				// A send of no bytes yields -2 after the full wait; a failed send returns -2 at once.
 				if (send_bytes < 1)
 				{
 					return -2;
