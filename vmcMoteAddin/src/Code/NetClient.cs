@@ -116,8 +116,7 @@ namespace vmcMoteAddin.Code
             byte[] ack = new byte[10];
             // Acknowledgements start with the 16-bit marker 999. Only the low two bytes of the int
             // are copied, which is little-endian on the platforms .NET Framework runs on.
-            int tmp      = 999;
-            byte[] ack_b = BitConverter.GetBytes(tmp);
+            byte[] ack_b = BitConverter.GetBytes(999);
             Array.Copy(ack_b,0,ack,0,2);
             int recv_len = 0;
             byte[] bytes = new byte[Globals.BUFFER_SIZE];
@@ -178,10 +177,10 @@ namespace vmcMoteAddin.Code
                                 {
                                     dispatch_return_value = -1;
                                     //Check for Ack
-                                    ushort ushort_01 = BitConverter.ToUInt16(bytes, 0);
+                                    ushort message_type = BitConverter.ToUInt16(bytes, 0);
                                     // An incoming ack from the server is recorded, not dispatched,
                                     // and is never acknowledged back.
-                                    if (ushort_01 == 999)
+                                    if (message_type == 999)
                                     {
                                         lock (ack_lock)
                                         {
@@ -223,14 +222,14 @@ namespace vmcMoteAddin.Code
                                             {
                                                 // If dispatch throws, the ack still goes out,
                                                 // carrying -1.
-                                                byte[] ret_txt = BitConverter.GetBytes(dispatch_return_value);
-                                                Array.Copy(ret_txt, 0, ack, 2, 4);
+                                                byte[] dispatch_return_value_bytes = BitConverter.GetBytes(dispatch_return_value);
+                                                Array.Copy(dispatch_return_value_bytes, 0, ack, 2, 4);
                                                 uint message_id = 0;
                                                 // The incoming message id is read from bytes 2-5.
                                                 // With fewer than 6 bytes, the ack carries id 0.
                                                 if (recv_len >= 6)
                                                 {
-                                                    message_id = (uint)BitConverter.ToUInt32(bytes, 2);
+                                                    message_id = BitConverter.ToUInt32(bytes, 2);
                                                 }
                                                 byte[] message_id_bytes = BitConverter.GetBytes(message_id);
                                                 Array.Copy(message_id_bytes, 0, ack, 6, message_id_bytes.Length);
