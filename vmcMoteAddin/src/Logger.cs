@@ -127,9 +127,8 @@ namespace vmcMoteAddin
                                 recv_len = 0;
                             }
                         }                       
-                        // Incoming text is decoded but not used. A receive error is treated the same
-                        // as a closed connection.
-                        string result_string = System.Text.Encoding.UTF8.GetString(bytes, 0, recv_len);
+                        // Incoming data is not used. A receive error is treated the same as a closed
+                        // connection.
                         if (recv_len == 0)
                         {
                             s.Close();
@@ -161,11 +160,11 @@ namespace vmcMoteAddin
                     try
                     {
                         System.Text.ASCIIEncoding asen = new System.Text.ASCIIEncoding();
-                        byte[] ret_val_in_bytes = asen.GetBytes(data);
+                        byte[] data_in_bytes = asen.GetBytes(data);
 
                         // Sends data.Length bytes. ASCII encoding maps each char to one byte, so
                         // the lengths match.
-                        send_bytes = connection_socket.Send(ret_val_in_bytes, data.Length, SocketFlags.None);
+                        send_bytes = connection_socket.Send(data_in_bytes, data.Length, SocketFlags.None);
 
                         if (send_bytes < 1)
                         {
