@@ -62,7 +62,7 @@ namespace DotNetVersionChecker
                 string normalizedVersion = s.Replace(",", ".");
 
                 string part1 = normalizedVersion.Substring(0, normalizedVersion.IndexOf("."));
-                // The length argument runs past the end for any string longer than two characters,
+                // The length argument runs past the end when the major has more than one digit,
                 // and Substring then throws ArgumentOutOfRangeException.
                 string part2 = normalizedVersion.Substring(normalizedVersion.IndexOf("."), normalizedVersion.Length - 1);
                 part2 = part2.Replace(".", "");
