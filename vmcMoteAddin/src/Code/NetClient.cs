@@ -337,15 +337,15 @@ namespace vmcMoteAddin.Code
                                     copy_ack_return_code = ack_return_code;
                                     copy_ack_received = ack_received;
                                 }
-								// Return codes of 1000000 or more are reported as
-								// acknowledged-but-failed.
-								if (copy_ack_return_code >= 1000000u)
-								{
-									send_ret = Globals.ACKNOWLEDGED_BUT_NO_PROCESSING_SUCCESS;
-								}
                                 if (copy_ack_received)
                                 {
-									if (send_ret != Globals.ACKNOWLEDGED_BUT_NO_PROCESSING_SUCCESS)
+									// Return codes of 1000000 or more are reported as
+									// acknowledged-but-failed.
+									if (copy_ack_return_code >= 1000000u)
+									{
+										send_ret = Globals.ACKNOWLEDGED_BUT_NO_PROCESSING_SUCCESS;
+									}
+									else
 									{
 										send_ret = Globals.ACKNOWLEDGED;
 									}
